@@ -18,7 +18,7 @@ namespace BrivoDor.Win7
             try
             {
                 string json;
-                using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
+                using (var client = new HttpClient())
                 {
                     json = await client.GetStringAsync(manifestUrl).ConfigureAwait(false);
                 }
