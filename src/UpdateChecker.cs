@@ -29,8 +29,8 @@ namespace BrivoDor.Win7
 
                 var latestText = (string)entry["version"];
                 Version latest, current;
-                if (!Version.TryParse(latestText ?? "", out latest)
-                    || !Version.TryParse(currentVersion ?? "", out current)
+                if (!Version.TryParse(latestText, out latest)
+                    || !Version.TryParse(currentVersion, out current)
                     || latest <= current)
                 {
                     return null;
