@@ -212,9 +212,10 @@ namespace BrivoDor.Win7
         private void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             // The loading layer is hidden after both success and failure; a failure then shows the
-            // error panel with the WebErrorStatus name.
+            // error panel with the WebErrorStatus name, except a cancelled navigation (an outside
+            // or custom-scheme link cancelled in OnNavigationStarting), which leaves the page loaded.
             HideLoading();
-            if (!e.IsSuccess)
+            if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 ShowError("页面加载失败",
                     "错误码:" + e.WebErrorStatus + "\r\n" +
