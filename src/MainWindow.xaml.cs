@@ -52,9 +52,8 @@ namespace BrivoDor.Win7
             try
             {
                 // Win7 上需要显式打开 TLS 1.2,否则无法握手 https.
-                var global = System.Net.ServicePointManager.SecurityProtocol;
                 // The flag is OR-ed in so protocols that were already enabled stay enabled.
-                System.Net.ServicePointManager.SecurityProtocol = global | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
 
                 var options = new CoreWebView2EnvironmentOptions();
                 // 放开自动播放策略
